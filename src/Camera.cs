@@ -401,6 +401,7 @@ namespace ASCOM.PHOTOMETRICS
             buffer = IntPtr.Zero;
             user_data = null;
             buffer_size = 0;
+            SaveNumberOfBytes = 0;
         }
 
         private unsafe void AllocateBuffer(uint NumberOfBytes)
