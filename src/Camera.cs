@@ -74,6 +74,7 @@ namespace ASCOM.PHOTOMETRICS
         private PVCam Photometrics;                             // A PVCam device
 
         private static System.Timers.Timer _timer;              // Polls the exposure status
+        private static readonly object pollLock = new object(); // Lets one poll run at a time
 
         private static ASCOM.DeviceInterface.CameraStates CurrentState = ASCOM.DeviceInterface.CameraStates.cameraIdle;
 
@@ -633,7 +634,7 @@ namespace ASCOM.PHOTOMETRICS
                                     _timer = new System.Timers.Timer();
                                     // The 10 ms timer keeps polling the exposure status for as
                                     // long as it lives; it is created on each connect and closed
-                                    // on disconnect only when an exposure is running.
+                                    // on disconnect.
                                     _timer.Interval = 10;
                                     _timer.Elapsed += new System.Timers.ElapsedEventHandler(_timerElapsed);
                                     _timer.Enabled = true;
@@ -671,10 +672,10 @@ namespace ASCOM.PHOTOMETRICS
                 }
 
                 // if we're here, Connected is being set false
+                _timer.Close();
                 if (CurrentState == ASCOM.DeviceInterface.CameraStates.cameraExposing)
                 {
                     // cancel any current exposure.
-                    _timer.Close();
                     StopExposure();
                     if (!PVCam.pl_exp_uninit_seq()) // uninitialise exposure sequence
                     {
@@ -851,6 +852,8 @@ namespace ASCOM.PHOTOMETRICS
         {
             tl.LogMessage("AbortExposure", "Aborting");
             PVCam.pl_exp_abort(hcam, CCS_CLEAR_CLOSE_SHTR);
+            CurrentState = ASCOM.DeviceInterface.CameraStates.cameraIdle;
+            PVCam.pl_exp_uninit_seq(); // uninitialise exposure sequence
         }
 
         public short BayerOffsetX
@@ -1283,7 +1286,7 @@ namespace ASCOM.PHOTOMETRICS
                     tl.LogMessage("LastExposureStartTime Get", "Throwing InvalidOperationException because of a call to LastExposureStartTime before the first image has been taken!");
                     throw new ASCOM.InvalidOperationException("Call to LastExposureStartTime before the first image has been taken!");
                 }
-                // Local time from DateTime.Now, formatted without a time zone.
+                // UTC from DateTime.UtcNow, formatted without a time zone.
                 string exposureStartString = exposureStart.ToString("yyyy-MM-ddTHH:mm:ss");
                 tl.LogMessage("LastExposureStartTime Get", exposureStartString.ToString());
                 return exposureStartString;
@@ -1479,23 +1482,26 @@ namespace ASCOM.PHOTOMETRICS
 
             // check running
             int ReturnedErrorCode;
-            // Runs on the timer thread every 10 ms; the state flips to idle and the image is
-            // marked ready before the sequence is finished, so a client polling ImageReady can see
-            // true slightly before the buffer is released by PVCAM.
+            // Runs on the timer thread every 10 ms, one poll at a time; the state flips to idle and
+            // the image is marked ready only after the sequence is finished and the buffer released
+            // by PVCAM.
             if (PVCAM_SeqReady(&ReturnedErrorCode))
             {
-                CurrentState = ASCOM.DeviceInterface.CameraStates.cameraIdle;
-                cameraImageReady = true;
-
                 //  get image
                 PVCAM_StopSeqExp((void*)user_data, &ReturnedErrorCode);
                 PVCam.pl_exp_uninit_seq(); // uninitialise exposure sequence
+
+                CurrentState = ASCOM.DeviceInterface.CameraStates.cameraIdle;
+                cameraImageReady = true;
             }
         }
 
         private static void _timerElapsed(object sender, ElapsedEventArgs e)
         {
-            DoWork();
+            lock (pollLock)
+            {
+                DoWork();
+            }
         }
 
         public unsafe void StartExposure(double Duration, bool Light)
@@ -1552,8 +1558,8 @@ namespace ASCOM.PHOTOMETRICS
                 }
             }
             // allocate memory for the frame 
-            // divide the S and P terms by the binning factor, to get the store array dimensions
-            uint FrameNumberOfBytes = (uint)((ccdWidth / BinnedX) * (ccdHeight / BinnedY) * 2);
+            // NumX and NumY are in binned pixels, so they give the store array dimensions
+            uint FrameNumberOfBytes = (uint)(cameraNumX * cameraNumY * 2);
             AllocateBuffer(FrameNumberOfBytes);
 
             // Set the camera gain every time
@@ -1572,24 +1578,25 @@ namespace ASCOM.PHOTOMETRICS
             }
             int ReturnedErrorCode;
             // The exposure time is passed in milliseconds, truncated; 2.5 s becomes 2500. The
-            // region always spans the full sensor with the chosen binning.
+            // region is the subframe StartX, StartY, NumX, NumY, in binned pixels, with the chosen
+            // binning.
             if (PVCAM_SetupSeqExp((uint)(System.Math.Truncate(ThisDuration * 1000.0)),
-                                0,
-                                (UInt16)(ccdWidth - 1),
+                                (UInt16)(cameraStartX * BinnedX),
+                                (UInt16)((cameraStartX + cameraNumX) * BinnedX - 1),
                                 (UInt16)(BinnedX),
             //s1, s2, sbin, p1, p2, pbin
-                                0,
-                                (UInt16)(ccdHeight - 1),
+                                (UInt16)(cameraStartY * BinnedY),
+                                (UInt16)((cameraStartY + cameraNumY) * BinnedY - 1),
                                 (UInt16)(BinnedY),
                                 &ReturnedErrorCode))
             {
                 cameraLastExposureDuration = ThisDuration;
-                exposureStart = DateTime.Now;
+                exposureStart = DateTime.UtcNow;
                 // If starting fails the sequence is uninitialised again, so the next StartExposure
                 // can call pl_exp_init_seq afresh.
                 if (!PVCAM_StartSeqExp((void*)user_data, &ReturnedErrorCode))
                 {
-                    StringBuilder errorString = new StringBuilder();
+                    StringBuilder errorString = new StringBuilder(MESSAGE_BUFFER_LEN);
                     PVCam.pl_error_message((short)ReturnedErrorCode, errorString);
                     PVCam.pl_exp_uninit_seq(); // uninitialise exposure sequence
                     throw new DriverException("StartExposure (StartSeqExp), " + errorString.ToString());

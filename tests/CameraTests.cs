@@ -167,8 +167,14 @@ namespace Tests
             OnConnectedCamera(camera =>
             {
                 camera.Gain = 1;
-                DateTime start = DateTime.Now;
+                // The start time is in UTC, also on a machine 5:30 ahead of it.
+                string zone = Environment.GetEnvironmentVariable("TZ");
+                Environment.SetEnvironmentVariable("TZ", "Asia/Kolkata");
+                TimeZoneInfo.ClearCachedData();
+                DateTime start = DateTime.UtcNow;
                 int[,] light = Expose(camera, 2, 0.2, true);
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
                 Assert.Equal(1536, light.GetLength(0));
                 Assert.Equal(1024, light.GetLength(1));
                 // 100 + gain * ms * bins * (x % 10 + 10 * (y % 10)) / 1000, at x, y = 3, 5 and 5, 3
@@ -208,6 +214,21 @@ namespace Tests
                 Assert.Equal(CameraStates.cameraIdle, camera.CameraState);
                 Assert.True(camera.ImageReady);
                 Assert.Equal(3072 * 2048, ((int[,])camera.ImageArrayVariant).Length);
+
+                // A subframe, in binned pixels, starting at the sensor's binned pixel 3, 5.
+                camera.Gain = 1;
+                camera.BinX = 2;
+                camera.BinY = 2;
+                camera.StartX = 3;
+                camera.StartY = 5;
+                camera.NumX = 20;
+                camera.NumY = 10;
+                camera.StartExposure(0.2, true);
+                Thread.Sleep(1000);
+                int[,] subframe = (int[,])camera.ImageArray;
+                Assert.Equal(20 * 10, subframe.Length);
+                Assert.Equal(142, subframe[0, 0]);
+                Assert.Equal(133, subframe[19, 9]);
             });
         }
 

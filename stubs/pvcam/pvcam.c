@@ -6,7 +6,8 @@
  * The camera: a 3072x2048 sensor, 12 bits; temperatures in hundredths of a degree, the CCD
  * temperature falling from 20 C towards the setpoint with a time constant of one second.
  *
- * The frame, for a pixel at binned column x and row y:
+ * The frame, for a pixel at binned column x and row y of the sensor (a region's first pixel is at
+ * s1 / sbin, p1 / pbin):
  *   value = 100 + gain * exposure_ms * sbin * pbin * (x % 10 + 10 * (y % 10)) / 1000
  * with the shutter open (a dark frame, shutter never open, gets no light: 100), clipped to 4095.
  * It is filled when the exposure time has passed, at the first status check after it.
@@ -304,7 +305,7 @@ static void read_out(void)
     for (int y = 0; y < height; y++)
         for (int x = 0; x < width; x++)
         {
-            long value = 100 + light * (x % 10 + 10 * (y % 10)) / 1000;
+            long value = 100 + light * ((region.s1 / region.sbin + x) % 10 + 10 * ((region.p1 / region.pbin + y) % 10)) / 1000;
             frame[(long)y * width + x] = (uns16)(value > 4095 ? 4095 : value);
         }
 }
