@@ -301,11 +301,12 @@ static void read_out(void)
 {
     int width = (region.s2 - region.s1 + 1) / region.sbin;
     int height = (region.p2 - region.p1 + 1) / region.pbin;
+    int left = region.s1 / region.sbin, top = region.p1 / region.pbin; /* the region's first binned pixel */
     long light = shutter_mode == OPEN_NEVER ? 0 : (long)gain_index * exposure_ms * region.sbin * region.pbin;
     for (int y = 0; y < height; y++)
         for (int x = 0; x < width; x++)
         {
-            long value = 100 + light * ((region.s1 / region.sbin + x) % 10 + 10 * ((region.p1 / region.pbin + y) % 10)) / 1000;
+            long value = 100 + light * ((left + x) % 10 + 10 * ((top + y) % 10)) / 1000;
             frame[(long)y * width + x] = (uns16)(value > 4095 ? 4095 : value);
         }
 }
