@@ -219,7 +219,7 @@ namespace ASCOM.PHOTOMETRICS
         public unsafe bool PVCAM_GetChipName(string Name, int* ReturnedErrorCode)
         {
             StringBuilder CameraChipName = new StringBuilder();
-            bool success = PVCam.pl_get_param(hcam, PARAM_CHIP_NAME, 0, CameraChipName);
+            bool success = PVCam.pl_get_param(hcam, PARAM_CHIP_NAME, ATTR_CURRENT, CameraChipName);
             if (success)
             {
                 *ReturnedErrorCode = NO_ERROR;
@@ -238,10 +238,10 @@ namespace ASCOM.PHOTOMETRICS
             ushort _YDim = 0;
             // The Y size is only read when the X read succeeded; on failure the outputs are left
             // untouched.
-            bool success = PVCam.pl_get_param(hcam, PARAM_SER_SIZE, 0, (void*)&_XDim);
+            bool success = PVCam.pl_get_param(hcam, PARAM_SER_SIZE, ATTR_CURRENT, (void*)&_XDim);
             if (success)
             {
-                success = PVCam.pl_get_param(hcam, PARAM_PAR_SIZE, 0, (void*)&_YDim);
+                success = PVCam.pl_get_param(hcam, PARAM_PAR_SIZE, ATTR_CURRENT, (void*)&_YDim);
             }
             if (success)
             {
