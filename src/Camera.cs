@@ -238,10 +238,10 @@ namespace ASCOM.PHOTOMETRICS
             ushort _YDim = 0;
             // The Y size is only read when the X read succeeded; on failure the outputs are left
             // untouched.
-            bool success = PVCam.pl_get_param(hcam, PARAM_SER_SIZE, ATTR_CURRENT, (void*)&_XDim);
+            bool success = PVCam.pl_get_param(hcam, PARAM_SER_SIZE, ATTR_CURRENT, &_XDim);
             if (success)
             {
-                success = PVCam.pl_get_param(hcam, PARAM_PAR_SIZE, ATTR_CURRENT, (void*)&_YDim);
+                success = PVCam.pl_get_param(hcam, PARAM_PAR_SIZE, ATTR_CURRENT, &_YDim);
             }
             if (success)
             {
@@ -258,7 +258,7 @@ namespace ASCOM.PHOTOMETRICS
 
         public unsafe bool PVCAM_SetGain(short gain)
         {
-            bool success = PVCam.pl_set_param(hcam, PARAM_GAIN_INDEX, (void*)&gain);
+            bool success = PVCam.pl_set_param(hcam, PARAM_GAIN_INDEX, &gain);
             return (success);
         }
 
@@ -266,11 +266,11 @@ namespace ASCOM.PHOTOMETRICS
         {
             // Two clear cycles are used with clearing before each exposure.
             short clearCycles = 2;
-            bool success = PVCam.pl_set_param(hcam, PARAM_CLEAR_CYCLES, (void*)&clearCycles);
+            bool success = PVCam.pl_set_param(hcam, PARAM_CLEAR_CYCLES, &clearCycles);
             if (success)
             {
                 short clearMode = CLEAR_PRE_EXPOSURE;
-                success = PVCam.pl_set_param(hcam, PARAM_CLEAR_MODE, (void*)&clearMode);
+                success = PVCam.pl_set_param(hcam, PARAM_CLEAR_MODE, &clearMode);
             }
             return (success);
         }
@@ -309,11 +309,11 @@ namespace ASCOM.PHOTOMETRICS
             bool success = false;
             // The setpoint is only written when PVCAM reports the parameter as available; if it is
             // not, success stays false and the error code is read from PVCAM.
-            if (PVCam.pl_get_param(hcam, PARAM_TEMP_SETPOINT, ATTR_AVAIL, (void*)&avail))
+            if (PVCam.pl_get_param(hcam, PARAM_TEMP_SETPOINT, ATTR_AVAIL, &avail))
             {
                 if (avail != 0)
                 {
-                    success = PVCam.pl_set_param(hcam, PARAM_TEMP_SETPOINT, (void*)&Temperature);
+                    success = PVCam.pl_set_param(hcam, PARAM_TEMP_SETPOINT, &Temperature);
                 }
             }
             *ReturnedErrorCode = success ? NO_ERROR : PVCam.pl_error_code();
@@ -323,7 +323,7 @@ namespace ASCOM.PHOTOMETRICS
         private unsafe bool PVCAM_GetSetpointTemperature(short* Temperature, int* ReturnedErrorCode)
         {
             bool success = false;
-            success = PVCam.pl_get_param(hcam, PARAM_TEMP_SETPOINT, ATTR_CURRENT, (void*)Temperature);
+            success = PVCam.pl_get_param(hcam, PARAM_TEMP_SETPOINT, ATTR_CURRENT, Temperature);
             *ReturnedErrorCode = success ? NO_ERROR : PVCam.pl_error_code();
             return (success);
         }
@@ -331,7 +331,7 @@ namespace ASCOM.PHOTOMETRICS
         private unsafe bool PVCAM_GetTemperature(short* Temperature, int* ReturnedErrorCode)
         {
             bool success = false;
-            success = PVCam.pl_get_param(hcam, PARAM_TEMP, ATTR_CURRENT, (void*)Temperature);
+            success = PVCam.pl_get_param(hcam, PARAM_TEMP, ATTR_CURRENT, Temperature);
             *ReturnedErrorCode = success ? NO_ERROR : PVCam.pl_error_code();
             return (success);
         }
@@ -520,15 +520,15 @@ namespace ASCOM.PHOTOMETRICS
                                         // wrong chip?
                                         if (!Name.Equals("PHOTOMETRICS"))
                                         {
-                                            tl.LogMessage("failed, wrong chip name (" + Name.ToString() + ")", "Connected Set");
+                                            tl.LogMessage("failed, wrong chip name (" + Name + ")", "Connected Set");
                                             // try to clean up
                                             PVCam.pl_cam_close(hcam);
                                             hcam = 0;
                                             PVCam.pl_pvcam_uninit();
                                             connectedState = false;
-                                            throw new DriverException("Connected Set, failed wrong chip name (" + Name.ToString() + ")");
+                                            throw new DriverException("Connected Set, failed wrong chip name (" + Name + ")");
                                         }
-                                        else tl.LogMessage("ccd name (" + Name.ToString() + ")", "Connected Set");
+                                        else tl.LogMessage("ccd name (" + Name + ")", "Connected Set");
                                     }
 
                                     ushort XDim;
@@ -587,7 +587,7 @@ namespace ASCOM.PHOTOMETRICS
                                     // select first speed
                                     tl.LogMessage("Setting camera speed table", "Connected Set");
                                     int speedSelected = 0;
-                                    if (!PVCam.pl_set_param(hcam, PARAM_SPDTAB_INDEX, (void*)&speedSelected))
+                                    if (!PVCam.pl_set_param(hcam, PARAM_SPDTAB_INDEX, &speedSelected))
                                     {
                                         tl.LogMessage("Setting camera speed table failed", "Connected Set");
 
@@ -930,7 +930,7 @@ namespace ASCOM.PHOTOMETRICS
                         Temperature = CurrentTemperature;
                     }
                     // PVCAM reports temperature in hundredths of a degree; -3000 becomes -30.0 C.
-                    return ((double)Temperature / 100.0);
+                    return (Temperature / 100.0);
                 }
                 else
                 {
@@ -1288,7 +1288,7 @@ namespace ASCOM.PHOTOMETRICS
                 }
                 // UTC from DateTime.UtcNow, formatted without a time zone.
                 string exposureStartString = exposureStart.ToString("yyyy-MM-ddTHH:mm:ss");
-                tl.LogMessage("LastExposureStartTime Get", exposureStartString.ToString());
+                tl.LogMessage("LastExposureStartTime Get", exposureStartString);
                 return exposureStartString;
             }
         }
@@ -1431,7 +1431,7 @@ namespace ASCOM.PHOTOMETRICS
                     if (PVCAM_GetSetpointTemperature(&Setpoint, &ReturnedErrorCode))
                     {
                         tl.LogMessage("SetCCDTemperature Get", Setpoint.ToString());
-                        return ((double)Setpoint / 100.0);
+                        return (Setpoint / 100.0);
                     }
                     else {
                         throw new DriverException("SetCCDTemperature Get, PVCam failed to get temperature setpoint");
@@ -1488,7 +1488,7 @@ namespace ASCOM.PHOTOMETRICS
             if (PVCAM_SeqReady(&ReturnedErrorCode))
             {
                 //  get image
-                PVCAM_StopSeqExp((void*)user_data, &ReturnedErrorCode);
+                PVCAM_StopSeqExp(user_data, &ReturnedErrorCode);
                 PVCam.pl_exp_uninit_seq(); // uninitialise exposure sequence
 
                 CurrentState = ASCOM.DeviceInterface.CameraStates.cameraIdle;
@@ -1594,7 +1594,7 @@ namespace ASCOM.PHOTOMETRICS
                 exposureStart = DateTime.UtcNow;
                 // If starting fails the sequence is uninitialised again, so the next StartExposure
                 // can call pl_exp_init_seq afresh.
-                if (!PVCAM_StartSeqExp((void*)user_data, &ReturnedErrorCode))
+                if (!PVCAM_StartSeqExp(user_data, &ReturnedErrorCode))
                 {
                     StringBuilder errorString = new StringBuilder(MESSAGE_BUFFER_LEN);
                     PVCam.pl_error_message((short)ReturnedErrorCode, errorString);
