@@ -322,16 +322,14 @@ namespace ASCOM.PHOTOMETRICS
 
         private unsafe bool PVCAM_GetSetpointTemperature(short* Temperature, int* ReturnedErrorCode)
         {
-            bool success = false;
-            success = PVCam.pl_get_param(hcam, PARAM_TEMP_SETPOINT, ATTR_CURRENT, Temperature);
+            bool success = PVCam.pl_get_param(hcam, PARAM_TEMP_SETPOINT, ATTR_CURRENT, Temperature);
             *ReturnedErrorCode = success ? NO_ERROR : PVCam.pl_error_code();
             return (success);
         }
 
         private unsafe bool PVCAM_GetTemperature(short* Temperature, int* ReturnedErrorCode)
         {
-            bool success = false;
-            success = PVCam.pl_get_param(hcam, PARAM_TEMP, ATTR_CURRENT, Temperature);
+            bool success = PVCam.pl_get_param(hcam, PARAM_TEMP, ATTR_CURRENT, Temperature);
             *ReturnedErrorCode = success ? NO_ERROR : PVCam.pl_error_code();
             return (success);
         }
@@ -387,8 +385,7 @@ namespace ASCOM.PHOTOMETRICS
 
         private static unsafe bool PVCAM_StopSeqExp(void* UserAllocMem, int* ReturnedErrorCode)
         {
-            bool success = false;
-            success = PVCam.pl_exp_finish_seq(hcam, UserAllocMem, 0);
+            bool success = PVCam.pl_exp_finish_seq(hcam, UserAllocMem, 0);
             *ReturnedErrorCode = success ? NO_ERROR : PVCam.pl_error_code();
             return (success);
         }
@@ -1190,7 +1187,6 @@ namespace ASCOM.PHOTOMETRICS
                 }
                 tl.LogMessage("ImageArray Get", "transfering image data");
                 // transfer images pixilwise into an array that can  be transfered
-                cameraImageArray = new int[cameraNumX, cameraNumY];
                 tl.LogMessage("ImageArrayVariant Get", "transfering image data");
                 int tx = 0;
                 int ty = 0;
